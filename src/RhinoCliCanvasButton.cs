@@ -707,11 +707,11 @@ namespace RhinoCLI.Grasshopper
                     return GH_ObjectResponse.Handled;
                 }
 
-                // Clicking a minimized or hidden pet restores it and does not start a press or
-                // drag.
+                // Clicking a minimized or hidden pet restores it, clearing the menu's hold as
+                // Restore does, and does not start a press or drag.
                 if (runtime.State == RhinoCliPetState.Minimized || runtime.State == RhinoCliPetState.Hidden)
                 {
-                    runtime.SetState(RhinoCliPetState.InitialSpawn);
+                    runtime.SetManualState(RhinoCliPetState.InitialSpawn, 0);
                     sender.Invalidate();
                     return GH_ObjectResponse.Handled;
                 }
@@ -792,7 +792,7 @@ namespace RhinoCLI.Grasshopper
                 // Clears any press begun by the first click of the double-click, so the pet does
                 // not stay in a pressing or dragging state.
                 runtime.EndPress();
-                runtime.SetState(runtime.State == RhinoCliPetState.Sleeping ? RhinoCliPetState.InitialSpawn : RhinoCliPetState.Sleeping);
+                runtime.SetManualState(runtime.State == RhinoCliPetState.Sleeping ? RhinoCliPetState.InitialSpawn : RhinoCliPetState.Sleeping, 0);
                 sender.Invalidate();
                 return GH_ObjectResponse.Handled;
             }
