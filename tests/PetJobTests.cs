@@ -22,7 +22,7 @@ namespace RhinoCLI.Grasshopper.Tests
     /// </summary>
     public sealed class PetJobTests : IDisposable
     {
-        private static readonly string TriggerFile = Path.Combine(Path.GetTempPath(), "RhinoCLI", "pet-trigger.txt");
+        internal static readonly string TriggerFile = Path.Combine(Path.GetTempPath(), "RhinoCLI", "pet-trigger.txt");
         private readonly Form _form = new Form { StartPosition = FormStartPosition.Manual, Location = Point.Empty };
 
         public void Dispose()

@@ -61,7 +61,7 @@ namespace RhinoCLI.Grasshopper.Tests
         public void BridgeReadsOnlyAnExistingFileThatNamesATrigger()
         {
             RhinoCliPetRuntimeBridge bridge = new RhinoCliPetRuntimeBridge();
-            string file = Path.Combine(Path.GetTempPath(), "RhinoCLI", "pet-trigger.txt");
+            string file = PetJobTests.TriggerFile;
             File.Delete(file);
             Assert.False(bridge.TryReadTrigger(out _));
 
