@@ -22,8 +22,8 @@ namespace RhinoCLI.Grasshopper
             PreviewSuccess,
             PreviewError
         }
-        private const float CanvasSize = 96f;
-        private const float MinimizedCanvasSize = 46f;
+        private const float PetSize = 96f;
+        private const float MinimizedPetSize = 46f;
         private const float BottomMargin = 26f;
         private const float TooltipDelayMs = 300f;
         private const float DragThreshold = 4f;
@@ -615,7 +615,7 @@ namespace RhinoCLI.Grasshopper
         private static RectangleF PetBounds(GH_Canvas canvas, PetCanvasRuntime runtime)
         {
             Size size = canvas.ClientSize;
-            float visualSize = runtime.State == RhinoCliPetState.Minimized ? MinimizedCanvasSize : CanvasSize;
+            float visualSize = runtime.State == RhinoCliPetState.Minimized ? MinimizedPetSize : PetSize;
             float left = runtime.HasCustomPosition ? runtime.CustomTopLeft.X : (size.Width - visualSize) / 2f;
             // The default position is centered horizontally, with the bottom edge BottomMargin
             // above the canvas bottom. On a 300 by 200 canvas this gives left 102 and top 78.
@@ -894,7 +894,7 @@ namespace RhinoCLI.Grasshopper
                 }
 
                 Dragging = true;
-                float size = State == RhinoCliPetState.Minimized ? MinimizedCanvasSize : CanvasSize;
+                float size = State == RhinoCliPetState.Minimized ? MinimizedPetSize : PetSize;
                 // Clamps the top-left corner so the whole pet stays inside the canvas. The inner
                 // Max(0, ...) keeps the upper bound from going negative when the canvas is smaller
                 // than the pet.
